@@ -193,7 +193,7 @@ public static class LaunchBuilder
     }
 
     // values of a rule-filtered json array (strings or { rules, value })
-    static IEnumerable<string> Flatten(JsonNode? node, Platform p, IReadOnlySet<string> features)
+    static IEnumerable<string> Flatten(JsonNode? node, Platform p, ISet<string> features)
     {
         if (node is not JsonArray arr) yield break;
         foreach (var item in arr)
