@@ -92,7 +92,7 @@ internal partial class MainForm
 
     private void FlushLog()
     {
-        if (_pending.IsEmpty) return;
+        if (_pending.IsEmpty || !_log.Visible) return; // Mono drops the colours of text added to a hidden box
         _log.SuspendLayout();
         int n = 0;
         while (n++ < 2000 && _pending.TryDequeue(out var item))

@@ -335,6 +335,7 @@ internal partial class MainForm : Form
         grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 270));
         grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 230));
+        grid.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
         _username = Theme.Input(_s.Username, 220);
         _username.PlaceholderText = "Username (3-16 chars)";
