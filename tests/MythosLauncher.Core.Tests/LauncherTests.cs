@@ -181,4 +181,21 @@ public sealed class LauncherTests : IDisposable
         Assert.StartsWith(Path.Combine(_launcher.GameDirFor("b1.7.3", new LauncherSettings()), "crash-reports"), report);
         Assert.StartsWith("---- Minecraft Crash Report ----", File.ReadAllText(report));
     }
+
+    [Fact]
+    public async Task StoppingTheGameIsNotACrash()
+    {
+        var v = await _launcher.InstallAsync("26.3");
+        var cmd = _launcher.BuildCommand(v, new LauncherSettings { Username = "Alex", ExtraJvmArgs = "-Dstandin.seconds=60" }, "");
+        var exited = new TaskCompletionSource<(int, bool)>();
+        var game = GameProcess.Start(cmd, null);
+        game.Exited += (code, crashed) => exited.TrySetResult((code, crashed));
+        await Task.Delay(500);
+
+        game.Kill();
+        var (code, crashed) = await exited.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.NotEqual(0, code);
+        Assert.False(crashed);
+        Assert.True(game.HasExited);
+    }
 }

@@ -530,6 +530,12 @@ internal partial class MainForm : Form
         SetStatus(_all.Count == 0 ? "Offline" : "Ready",
             _all.Count == 0 ? _listError : $"{_all.Count - editionCount} Minecraft versions · {editionCount} Mythos Edition build(s)", 0, false);
 
+        ShowUpdateStrip();
+        _header.Invalidate();
+    }
+
+    private void ShowUpdateStrip()
+    {
         var upd = _launcher.Editions.UpdateAvailable();
         _updateStrip.Visible = upd != null;
         if (upd != null)
@@ -539,7 +545,6 @@ internal partial class MainForm : Form
                 + (cur != null && cur.Id != upd.Id ? "  (you have " + cur.Edition + ")" : "  (rebuilt)")
                 + " — " + FirstLine(upd.Changelog);
         }
-        _header.Invalidate();
     }
 
     private static string FirstLine(string s)
@@ -733,7 +738,7 @@ internal partial class MainForm : Form
             if (v.Kind == VersionKind.Mythos)
             {
                 v.UpdateAvailable = false;
-                _updateStrip.Visible = _launcher.Editions.UpdateAvailable() != null;
+                ShowUpdateStrip();
             }
             return inst;
         }
