@@ -8,12 +8,10 @@ public sealed class LauncherTests : IDisposable
 {
     private readonly string _home = Path.Combine(Path.GetTempPath(), "mythos-test-" + Guid.NewGuid().ToString("N"));
     private readonly Launcher _launcher;
-    private readonly List<string> _log = [];
 
     public LauncherTests()
     {
         _launcher = new Launcher(new LauncherPaths(_home, null), Platform.Current, new LauncherSettings().ApiUrl, 8);
-        _launcher.Log = s => { lock (_log) _log.Add(s); };
     }
 
     public void Dispose()

@@ -51,8 +51,8 @@ public sealed class Launcher
             foreach (var dir in Directory.EnumerateDirectories(Paths.Versions))
             {
                 var id = Path.GetFileName(dir);
-                if (list.Any(v => v.Id == id) || !File.Exists(Paths.VersionJson(id))
-                    || File.Exists(Path.Combine(dir, "edition-installed.json"))) continue;
+                // an edition's folder holds no version json of its own
+                if (list.Any(v => v.Id == id) || !File.Exists(Paths.VersionJson(id))) continue;
                 try
                 {
                     var json = JsonUtil.ParseObject(File.ReadAllText(Paths.VersionJson(id)));
