@@ -117,13 +117,13 @@ public sealed class CoreTests
         var v = Version("""
             { "arguments": {
                 "default-user-jvm": [ "-Xms2G", "-Xmx9G" ],
-                "jvm": [ { "rules": [ { "action": "allow", "os": { "name": "osx" } } ], "value": "-XstartOnFirstThread" }, "-cp", "${classpath}" ],
+                "jvm": [ { "rules": [ { "action": "allow", "os": { "name": "osx" } } ], "value": "-XstartOnFirstThread" }, "-DlibraryDirectory=${library_directory}", "-cp", "${classpath}" ],
                 "game": [ "--username", "${auth_player_name}", "--clientId", "${clientid}", "--unknown", "${not_a_var}",
                           { "rules": [ { "action": "allow", "features": { "is_quick_play_multiplayer": true } } ], "value": [ "--quickPlayMultiplayer", "${quickPlayMultiplayer}" ] } ] } }
             """);
         var cmd = LaunchBuilder.Build(v, new LaunchOptions { Username = "Steve", GameDir = "/mc/game", RamMb = 1024, Server = "[::1]:25570", ExtraJvmArgs = "-Da=\"b c\"" }, Linux64);
 
-        Assert.Equal(["-Xmx1024M", "-Da=b c", "-Xms1024M", "-cp", "/mc/lib/a.jar:/mc/1.2.jar", "Main",
+        Assert.Equal(["-Xmx1024M", "-Da=b c", "-Xms1024M", "-DlibraryDirectory=/mc/libraries", "-cp", "/mc/lib/a.jar:/mc/1.2.jar", "Main",
             "--username", "Steve", "--unknown", "${not_a_var}", "--quickPlayMultiplayer", "[::1]:25570"], cmd.Args);
         Assert.Throws<ArgumentException>(() => LaunchBuilder.Build(v, new LaunchOptions { Username = "x y", GameDir = "/mc/game" }, Linux64));
 
@@ -141,7 +141,7 @@ public sealed class CoreTests
         var file = Path.Combine(Path.GetTempPath(), "mythos-servers-" + Guid.NewGuid().ToString("N") + ".dat");
         try
         {
-            ServersDat.Merge(file, [new ServerEntry { Name = "Mine", Address = "mine.example" }]);
+            ServersDat.Merge(file, [new ServerEntry { Name = "Mine \U0001F332", Address = "mine.example" }]);
             var first = File.ReadAllBytes(file);
             ServersDat.Merge(file, [new ServerEntry { Name = "Again", Address = " MINE.example " }, new ServerEntry { Name = "Empty", Address = "" }]);
             Assert.Equal(first, File.ReadAllBytes(file)); // nothing new: untouched
@@ -150,6 +150,8 @@ public sealed class CoreTests
             var text = System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(file));
             Assert.True(text.IndexOf("mine.example") < text.IndexOf("hub.example:25570"));
             Assert.DoesNotContain("Again", text);
+            byte[] tree = [0xED, 0xA0, 0xBC, 0xED, 0xBC, 0xB2]; // U+1F332 as Java's NBT strings hold it: two 3-byte surrogates
+            Assert.True(File.ReadAllBytes(file).AsSpan().IndexOf(tree) > 0);
         }
         finally { File.Delete(file); }
     }

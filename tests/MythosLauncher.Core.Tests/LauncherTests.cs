@@ -73,6 +73,9 @@ public sealed class LauncherTests : IDisposable
         var link = new FileInfo(Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(v.JavaPath))!, "lib", "java"));
         Assert.Equal("../bin/java", link.LinkTarget);
         Assert.True(_launcher.Installer.IsInstalled("26.3"));
+        // a cancel while the runtime index loads stays a cancel, though the runtime is installed
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(
+            () => _launcher.Installer.Java.EnsureAsync("java-runtime-delta", 21, null, new CancellationToken(true)));
     }
 
     [Fact]

@@ -63,19 +63,33 @@ public static class ServersDat
         File.Move(tmp, path, true);
     }
 
+    // NBT strings are Java's modified UTF-8: NUL as C0 80, a character beyond the BMP as its two surrogates, 3 bytes each
     private static string ReadString(BinaryReader r)
     {
         int n = BinaryPrimitives.ReadUInt16BigEndian(r.ReadBytes(2));
-        return Encoding.UTF8.GetString(r.ReadBytes(n));
+        var b = r.ReadBytes(n);
+        var sb = new StringBuilder(n);
+        for (var i = 0; i < b.Length;)
+        {
+            int c = b[i++];
+            if (c >= 0xE0) c = (c & 0x0F) << 12 | (b[i++] & 0x3F) << 6 | (b[i++] & 0x3F);
+            else if (c >= 0xC0) c = (c & 0x1F) << 6 | (b[i++] & 0x3F);
+            sb.Append((char)c);
+        }
+        return sb.ToString();
     }
 
     private static void WriteString(BinaryWriter w, string s)
     {
-        var b = Encoding.UTF8.GetBytes(s);
+        var b = new List<byte>();
+        foreach (var c in s)
+            if (c is > '\0' and < '\u0080') b.Add((byte)c);
+            else if (c < '\u0800') b.AddRange([(byte)(0xC0 | c >> 6), (byte)(0x80 | c & 0x3F)]);
+            else b.AddRange([(byte)(0xE0 | c >> 12), (byte)(0x80 | c >> 6 & 0x3F), (byte)(0x80 | c & 0x3F)]);
         Span<byte> len = stackalloc byte[2];
-        BinaryPrimitives.WriteUInt16BigEndian(len, (ushort)b.Length);
+        BinaryPrimitives.WriteUInt16BigEndian(len, (ushort)b.Count);
         w.Write(len);
-        w.Write(b);
+        w.Write(b.ToArray());
     }
 
     private static int ReadInt(BinaryReader r) => BinaryPrimitives.ReadInt32BigEndian(r.ReadBytes(4));

@@ -268,7 +268,7 @@ public sealed class GameInstaller
         return rel != ".." && !rel.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal) && !Path.IsPathRooted(rel);
     }
 
-    private static string Under(string baseDir, string relative)
+    internal static string Under(string baseDir, string relative)
     {
         var path = Path.Combine(baseDir, relative);
         if (!IsInside(baseDir, path)) throw new InvalidDataException("path '" + relative + "' is outside " + baseDir);

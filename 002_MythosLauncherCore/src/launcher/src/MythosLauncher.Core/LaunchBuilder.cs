@@ -96,7 +96,8 @@ public static class LaunchBuilder
             ["launcher_version"] = "1.0.0",
             ["classpath"] = string.Join(p.ClasspathSeparator, v.Classpath),
             ["classpath_separator"] = p.ClasspathSeparator,
-            ["library_directory"] = Path.GetDirectoryName(v.Libraries.FirstOrDefault() ?? v.ClientJar) ?? "",
+            // the libraries root (modded profiles name jars under it), beside assets/ in the launcher's layout
+            ["library_directory"] = Path.Combine(Path.GetDirectoryName(v.AssetsRoot) ?? "", "libraries"),
             ["resolution_width"] = o.Width.ToString(),
             ["resolution_height"] = o.Height.ToString(),
             ["quickPlayMultiplayer"] = serverName is null ? "" : $"{serverName}:{port}",
