@@ -108,7 +108,7 @@ public sealed class CoreTests
     private static InstalledVersion Version(string json) => new()
     {
         Id = "1.2", BaseId = "1.2", Json = JsonUtil.ParseObject(json), ClientJar = "/mc/1.2.jar", Libraries = ["/mc/lib/a.jar"],
-        NativesDir = "/mc/natives", AssetIndexId = "12", AssetsRoot = "/mc/assets", JavaPath = "/java/bin/java", MainClass = "Main",
+        NativesDir = "/mc/natives", AssetIndexId = "12", AssetsRoot = "/mc/assets", LibrariesRoot = "/mc/libraries", JavaPath = "/java/bin/java", MainClass = "Main",
     };
 
     [Fact]

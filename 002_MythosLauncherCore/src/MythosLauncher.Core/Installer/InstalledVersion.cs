@@ -13,6 +13,7 @@ public sealed class InstalledVersion
     public required string NativesDir { get; init; }
     public required string AssetIndexId { get; init; }
     public required string AssetsRoot { get; init; }
+    public required string LibrariesRoot { get; init; }
     public string? VirtualAssetsDir { get; init; }
     public bool MapToResources { get; init; }
     public string? AssetIndexFile { get; init; }

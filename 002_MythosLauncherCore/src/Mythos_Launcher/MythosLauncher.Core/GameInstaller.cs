@@ -220,6 +220,7 @@ public sealed class GameInstaller
             NativesDir = nativesDir,
             AssetIndexId = indexId,
             AssetsRoot = Paths.Assets,
+            LibrariesRoot = Paths.Libraries,
             VirtualAssetsDir = virtualDir,
             MapToResources = mapRes,
             AssetIndexFile = indexFile,

@@ -152,6 +152,7 @@ public sealed class EditionService
         NativesDir = baseV.NativesDir,
         AssetIndexId = baseV.AssetIndexId,
         AssetsRoot = baseV.AssetsRoot,
+        LibrariesRoot = baseV.LibrariesRoot,
         VirtualAssetsDir = baseV.VirtualAssetsDir,
         MapToResources = baseV.MapToResources,
         AssetIndexFile = baseV.AssetIndexFile,

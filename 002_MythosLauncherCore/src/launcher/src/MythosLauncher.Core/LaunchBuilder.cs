@@ -96,8 +96,7 @@ public static class LaunchBuilder
             ["launcher_version"] = "1.0.0",
             ["classpath"] = string.Join(p.ClasspathSeparator, v.Classpath),
             ["classpath_separator"] = p.ClasspathSeparator,
-            // the libraries root (modded profiles name jars under it), beside assets/ in the launcher's layout
-            ["library_directory"] = Path.Combine(Path.GetDirectoryName(v.AssetsRoot) ?? "", "libraries"),
+            ["library_directory"] = v.LibrariesRoot, // the libraries root: modded profiles name jars under it
             ["resolution_width"] = o.Width.ToString(),
             ["resolution_height"] = o.Height.ToString(),
             ["quickPlayMultiplayer"] = serverName is null ? "" : $"{serverName}:{port}",
