@@ -37,6 +37,16 @@ public sealed class LauncherTests : IDisposable
     }
 
     [Fact]
+    public async Task ListsFromTheCacheWhenTheEditionApiDoesNotAnswer()
+    {
+        await _launcher.ListAsync(false);
+        using var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start(); // takes the connection, never answers: the client's timeout (2 min) ends the wait
+        var list = await new Launcher(Paths, Platform.Current, $"http://{silent.LocalEndpoint}/manifest", 8).ListAsync(false);
+        Assert.Equal(["mythos-2", "mythos-1", "26w14a", "26.3", "b1.7.3", "a1.0.4"], list.Select(v => v.Id));
+    }
+
+    [Fact]
     public async Task ListsAndInstallsAProfileThatIsOnlyOnDisk()
     {
         // a modded profile: no manifest names it, it inherits the game from a vanilla version
@@ -165,6 +175,20 @@ public sealed class LauncherTests : IDisposable
         Assert.Contains(output, l => l.EndsWith("Window size: 1280x720"));
         Assert.Contains(output, l => l.EndsWith("Edition: Mythos Edition 2"));
         Assert.Null(game.LatestCrashReport());
+    }
+
+    [Fact]
+    public async Task PlaysFromADataFolderGivenAsARelativePath()
+    {
+        var rel = "mythos-data-" + Guid.NewGuid().ToString("N"); // beside the tests' working folder
+        try
+        {
+            var launcher = new Launcher(new LauncherPaths(_home, rel), Platform.Current, new LauncherSettings().ApiUrl, 8);
+            var v = await launcher.InstallAsync("26.3");
+            var (_, code, crashed, _) = await Run(launcher.BuildCommand(v, new LauncherSettings { Username = "Alex", ExtraJvmArgs = "-Dstandin.seconds=0" }, ""));
+            Assert.Equal((0, false), (code, crashed)); // the game runs in its own folder: paths to the data are whole
+        }
+        finally { Directory.Delete(rel, true); }
     }
 
     [Fact]

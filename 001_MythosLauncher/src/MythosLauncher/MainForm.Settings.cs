@@ -264,9 +264,10 @@ internal partial class MainForm
         _s.ParallelDownloads = (int)_setPar.Value;
         _s.ApiUrl = _setApi.Text.Trim().Length > 0 ? _setApi.Text.Trim() : "https://editions.example/api/edition/manifest";
 
-        SaveSettings();
+        var saved = SaveSettings();
         FillServerCombo();
-        SetStatus("Settings saved", "", null, false, Theme.Green);
+        if (saved) SetStatus("Settings saved", "", null, false, Theme.Green);
+        else SetStatus("Could not save settings", "See the Console page", null, false, Theme.Red);
 
         if (storageChanged)
         {

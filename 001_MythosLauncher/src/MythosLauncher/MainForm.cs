@@ -162,10 +162,10 @@ internal partial class MainForm : Form
         catch (Exception ex) { MessageBox.Show(ex.Message, "Mythos Launcher", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
     }
 
-    private void SaveSettings()
+    private bool SaveSettings()
     {
-        try { _s.Save(_home.SettingsFile); }
-        catch (Exception ex) { ConsoleAppend("[launcher] could not save settings: " + ex.Message, Theme.Red); }
+        try { _s.Save(_home.SettingsFile); return true; }
+        catch (Exception ex) { ConsoleAppend("[launcher] could not save settings: " + ex.Message, Theme.Red); return false; }
     }
 
     private void OnClosingForm(object? s, FormClosingEventArgs e)

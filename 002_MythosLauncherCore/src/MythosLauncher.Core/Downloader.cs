@@ -30,9 +30,16 @@ public sealed class Downloader(int parallel)
 
     public async Task<string> GetStringAsync(string url, CancellationToken ct)
     {
-        using var resp = await Http.GetAsync(url, ct);
-        resp.EnsureSuccessStatusCode();
-        return await resp.Content.ReadAsStringAsync();
+        try
+        {
+            using var resp = await Http.GetAsync(url, ct);
+            resp.EnsureSuccessStatusCode();
+            return await resp.Content.ReadAsStringAsync();
+        }
+        catch (OperationCanceledException e) when (!ct.IsCancellationRequested) // the client's timeout: a failure, not a cancel
+        {
+            throw new TimeoutException(url + " did not answer in time", e);
+        }
     }
 
     /// <summary>Downloads what is missing or invalid; returns the number of files fetched.</summary>

@@ -100,5 +100,5 @@ public sealed class Launcher
     }
 
     public string GameDirFor(string id, LauncherSettings s)
-        => s.PerVersionGameDir ? Path.Combine(Paths.Data, "instances", id) : Path.Combine(Paths.Data, "game");
+        => s.PerVersionGameDir ? GameInstaller.Under(Path.Combine(Paths.Data, "instances"), id) : Path.Combine(Paths.Data, "game");
 }
