@@ -7,14 +7,14 @@ namespace MythosLauncher.Core;
 /// <summary>Fetches &amp; installs API editions (overlay zips on an official version.json).</summary>
 public sealed class EditionService
 {
-    private readonly GameInstaller _inst;
-    private LauncherPaths Paths => _inst.Paths;
+    private readonly GameInstaller _installer;
+    private LauncherPaths Paths => _installer.Paths;
     public string ApiUrl { get; set; }
     public EditionManifest? Manifest { get; private set; }
 
     public EditionService(GameInstaller installer, string apiUrl)
     {
-        _inst = installer;
+        _installer = installer;
         ApiUrl = string.IsNullOrWhiteSpace(apiUrl) ? "https://editions.example/api/edition/manifest" : apiUrl;
     }
 
@@ -25,14 +25,14 @@ public sealed class EditionService
         var cache = Path.Combine(Paths.Cache, "editions.json");
         try
         {
-            var json = await _inst.Downloader.GetStringAsync(ApiUrl, ct);
+            var json = await _installer.Downloader.GetStringAsync(ApiUrl, ct);
             Manifest = EditionManifest.Parse(json);
             Directory.CreateDirectory(Paths.Cache);
             await File.WriteAllTextAsync(cache, json, ct);
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
-            _inst.Log?.Invoke($"edition API unavailable ({e.Message})" + (File.Exists(cache) ? ", using cache" : ""));
+            _installer.Log?.Invoke($"edition API unavailable ({e.Message})" + (File.Exists(cache) ? ", using cache" : ""));
             Manifest = File.Exists(cache) ? EditionManifest.Parse(await File.ReadAllTextAsync(cache, ct)) : new EditionManifest();
         }
         Manifest.Editions.Sort((a, b) => b.Released.CompareTo(a.Released));
@@ -94,7 +94,7 @@ public sealed class EditionService
         var overlay = Path.Combine(vdir, "overlay.zip");
 
         progress?.Report(new InstallProgress($"Downloading {e.DisplayName}"));
-        await _inst.Downloader.RunAsync(new[]
+        await _installer.Downloader.RunAsync(new[]
         {
             new DownloadItem { Url = e.Url, Path = overlay, Sha1 = e.Sha1, Size = e.Size },
         }, new Progress<DownloadProgress>(d => progress?.Report(new InstallProgress($"Downloading {e.DisplayName}", d))), ct);
@@ -104,7 +104,7 @@ public sealed class EditionService
             throw new InvalidDataException($"overlay is for {meta.Base}, API says {e.Base}");
 
         // installs + verifies the base version; also yields base path info
-        var baseV = await _inst.InstallAsync(meta.Base, progress, javaOverride, ct);
+        var baseV = await _installer.InstallAsync(meta.Base, progress, javaOverride, ct);
 
         var jar = Paths.VersionJar(e.Id);
         var installed = GetInstalled(e.Id);
@@ -121,7 +121,7 @@ public sealed class EditionService
 
             progress?.Report(new InstallProgress($"Patching {e.DisplayName}"));
             var stats = await Task.Run(() => PatchJar(baseV.ClientJar, overlay, jar), ct);
-            _inst.Log?.Invoke($"{e.Id}: patched jar (copied {stats.Copied}, removed {stats.Removed}, replaced {stats.Replaced}, added {stats.Added})");
+            _installer.Log?.Invoke($"{e.Id}: patched jar (copied {stats.Copied}, removed {stats.Removed}, replaced {stats.Replaced}, added {stats.Added})");
 
             installed = new InstalledEdition
             {

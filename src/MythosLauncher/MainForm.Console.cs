@@ -43,7 +43,7 @@ internal partial class MainForm
         {
             string? dir = _game?.GameDir;
             var selected = Selected;
-            dir ??= selected != null ? _launcher.GameDirFor(selected.Id, _s) : _paths.Data;
+            dir ??= selected != null ? _launcher.GameDirFor(selected.Id, _settings) : _paths.Data;
             OpenPath(dir);
         };
         actions.Controls.AddRange(new Control[] { _kill, _crashBtn, copy, clear, open });
@@ -122,7 +122,7 @@ internal partial class MainForm
         _lastCrashReport = null;
         _crashBtn.Visible = false;
         ConsoleAppend("", null);
-        ConsoleAppend($"[launcher] ===== {v.Title} as {_s.Username} =====", Theme.Gold);
+        ConsoleAppend($"[launcher] ===== {v.Title} as {_settings.Username} =====", Theme.Gold);
         ConsoleAppend("[launcher] java: " + cmd.Java, Theme.Muted);
         ConsoleAppend("[launcher] game dir: " + cmd.WorkingDirectory, Theme.Muted);
 
@@ -142,9 +142,9 @@ internal partial class MainForm
         _navConsole.Invalidate();
         UpdatePlayButton();
         _list.Invalidate();
-        SetStatus("Playing " + v.Title, $"{_s.Username} · pid {gp.Pid} · output in Console", 1, false, Theme.Green);
+        SetStatus("Playing " + v.Title, $"{_settings.Username} · pid {gp.Pid} · output in Console", 1, false, Theme.Green);
 
-        if (_s.CloseOnLaunch) WindowState = FormWindowState.Minimized;
+        if (_settings.CloseOnLaunch) WindowState = FormWindowState.Minimized;
     }
 
     private void OnGameExited(GameProcess gp, ListedVersion v, int code, bool crashed)
@@ -154,7 +154,7 @@ internal partial class MainForm
         _navConsole.Badge = crashed ? "CRASH" : "";
         _navConsole.Invalidate();
 
-        if (_s.CloseOnLaunch && WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
+        if (_settings.CloseOnLaunch && WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
 
         if (crashed)
         {

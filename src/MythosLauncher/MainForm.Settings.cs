@@ -207,21 +207,21 @@ internal partial class MainForm
 
     private void LoadSettingsIntoForm()
     {
-        _setName.Text = _username.Text.Trim().Length > 0 ? _username.Text.Trim() : _s.Username;
-        _setRam.Value = Math.Clamp(_s.RamMb / 512, _setRam.Minimum, _setRam.Maximum);
+        _setName.Text = _username.Text.Trim().Length > 0 ? _username.Text.Trim() : _settings.Username;
+        _setRam.Value = Math.Clamp(_settings.RamMb / 512, _setRam.Minimum, _setRam.Maximum);
         _setRamLabel.Text = (_setRam.Value * 512 / 1024.0).ToString("0.#") + " GB";
-        _setJava.Text = _s.JavaPath;
-        _setJvm.Text = _s.ExtraJvmArgs;
-        _setPerVersion.Checked = _s.PerVersionGameDir;
-        _setShared.Checked = !_s.PerVersionGameDir;
-        _setW.Value = Math.Clamp(_s.Width, 0, 7680);
-        _setH.Value = Math.Clamp(_s.Height, 0, 4320);
-        _setHide.Checked = _s.CloseOnLaunch;
-        _editServers = _s.Servers.Select(x => new ServerEntry { Name = x.Name, Address = x.Address }).ToList();
+        _setJava.Text = _settings.JavaPath;
+        _setJvm.Text = _settings.ExtraJvmArgs;
+        _setPerVersion.Checked = _settings.PerVersionGameDir;
+        _setShared.Checked = !_settings.PerVersionGameDir;
+        _setW.Value = Math.Clamp(_settings.Width, 0, 7680);
+        _setH.Value = Math.Clamp(_settings.Height, 0, 4320);
+        _setHide.Checked = _settings.CloseOnLaunch;
+        _editServers = _settings.Servers.Select(x => new ServerEntry { Name = x.Name, Address = x.Address }).ToList();
         RefreshServerList();
-        _setData.Text = _s.DataDir; // empty = default
-        _setPar.Value = Math.Clamp(_s.ParallelDownloads, 1, 64);
-        _setApi.Text = _s.ApiUrl;
+        _setData.Text = _settings.DataDir; // empty = default
+        _setPar.Value = Math.Clamp(_settings.ParallelDownloads, 1, 64);
+        _setApi.Text = _settings.ApiUrl;
         _setApiResult.Text = "";
     }
 
@@ -240,29 +240,29 @@ internal partial class MainForm
                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
-        bool storageChanged = _s.DataDir != _setData.Text.Trim()
-            || _s.ApiUrl != _setApi.Text.Trim()
-            || _s.ParallelDownloads != (int)_setPar.Value;
+        bool storageChanged = _settings.DataDir != _setData.Text.Trim()
+            || _settings.ApiUrl != _setApi.Text.Trim()
+            || _settings.ParallelDownloads != (int)_setPar.Value;
         if (storageChanged && _installCts != null)
         {
             MessageBox.Show("Wait for the current download to finish before changing storage or API settings.", "Settings");
             return;
         }
 
-        _s.Username = name;
+        _settings.Username = name;
         _username.Text = name;
-        _s.RamMb = _setRam.Value * 512;
-        _s.JavaPath = _setJava.Text.Trim();
-        _s.ExtraJvmArgs = _setJvm.Text.Trim();
-        _s.PerVersionGameDir = _setPerVersion.Checked;
-        _s.Width = (int)_setW.Value;
-        _s.Height = (int)_setH.Value;
-        _s.CloseOnLaunch = _setHide.Checked;
-        _s.Servers = _editServers.Select(x => new ServerEntry { Name = x.Name, Address = x.Address }).ToList();
-        if (_s.Servers.All(x => !x.Address.Equals(_s.QuickJoin, StringComparison.OrdinalIgnoreCase))) _s.QuickJoin = "";
-        _s.DataDir = _setData.Text.Trim();
-        _s.ParallelDownloads = (int)_setPar.Value;
-        _s.ApiUrl = _setApi.Text.Trim().Length > 0 ? _setApi.Text.Trim() : "https://editions.example/api/edition/manifest";
+        _settings.RamMb = _setRam.Value * 512;
+        _settings.JavaPath = _setJava.Text.Trim();
+        _settings.ExtraJvmArgs = _setJvm.Text.Trim();
+        _settings.PerVersionGameDir = _setPerVersion.Checked;
+        _settings.Width = (int)_setW.Value;
+        _settings.Height = (int)_setH.Value;
+        _settings.CloseOnLaunch = _setHide.Checked;
+        _settings.Servers = _editServers.Select(x => new ServerEntry { Name = x.Name, Address = x.Address }).ToList();
+        if (_settings.Servers.All(x => !x.Address.Equals(_settings.QuickJoin, StringComparison.OrdinalIgnoreCase))) _settings.QuickJoin = "";
+        _settings.DataDir = _setData.Text.Trim();
+        _settings.ParallelDownloads = (int)_setPar.Value;
+        _settings.ApiUrl = _setApi.Text.Trim().Length > 0 ? _setApi.Text.Trim() : "https://editions.example/api/edition/manifest";
 
         var saved = SaveSettings();
         FillServerCombo();
@@ -271,7 +271,7 @@ internal partial class MainForm
 
         if (storageChanged)
         {
-            _paths = new LauncherPaths(_home.Home, _s.DataDir);
+            _paths = new LauncherPaths(_home.Home, _settings.DataDir);
             _launcher = CreateLauncher();
             ShowPage(_playPage);
             await RefreshVersionsAsync(refresh: true);

@@ -7,7 +7,7 @@ namespace MythosLauncher;
 // Main form: sidebar navigation (PLAY / SETTINGS / CONSOLE ...), play page with version list.
 internal partial class MainForm : Form
 {
-    private LauncherSettings _s;
+    private LauncherSettings _settings;
     private readonly LauncherPaths _home;
     private LauncherPaths _paths;
     private Launcher _launcher;
@@ -42,8 +42,8 @@ internal partial class MainForm : Form
     public MainForm()
     {
         _home = new LauncherPaths(LauncherPaths.DefaultHome(), null);
-        _s = LauncherSettings.Load(_home.SettingsFile);
-        _paths = new LauncherPaths(_home.Home, _s.DataDir);
+        _settings = LauncherSettings.Load(_home.SettingsFile);
+        _paths = new LauncherPaths(_home.Home, _settings.DataDir);
         _launcher = CreateLauncher();
 
         Text = "Mythos Launcher";
@@ -91,7 +91,7 @@ internal partial class MainForm : Form
     }
 
     private Launcher CreateLauncher() =>
-        new(_paths, Platform.Current, _s.ApiUrl, Math.Clamp(_s.ParallelDownloads, 1, 64))
+        new(_paths, Platform.Current, _settings.ApiUrl, Math.Clamp(_settings.ParallelDownloads, 1, 64))
             { Log = s => ConsoleAppend("[launcher] " + s, Theme.Muted) };
 
     private Control BuildSidebar()
@@ -164,7 +164,7 @@ internal partial class MainForm : Form
 
     private bool SaveSettings()
     {
-        try { _s.Save(_home.SettingsFile); return true; }
+        try { _settings.Save(_home.SettingsFile); return true; }
         catch (Exception ex) { ConsoleAppend("[launcher] could not save settings: " + ex.Message, Theme.Red); return false; }
     }
 
@@ -178,7 +178,7 @@ internal partial class MainForm : Form
             return;
         }
         _installCts?.Cancel();
-        _s.Username = _username.Text.Trim();
+        _settings.Username = _username.Text.Trim();
         SaveSettings();
     }
 
@@ -196,17 +196,17 @@ internal partial class MainForm : Form
 
         var chips = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 36, BackColor = Theme.Bg, WrapContents = false };
         _chipMythos = new Chip("Mythos", Theme.Gold, true);
-        _chipRel = new Chip("Releases", Theme.Green, _s.ShowReleases);
-        _chipSnap = new Chip("Snapshots", Theme.Orange, _s.ShowSnapshots);
-        _chipOld = new Chip("Beta / Alpha", Theme.Blue, _s.ShowOld);
+        _chipRel = new Chip("Releases", Theme.Green, _settings.ShowReleases);
+        _chipSnap = new Chip("Snapshots", Theme.Orange, _settings.ShowSnapshots);
+        _chipOld = new Chip("Beta / Alpha", Theme.Blue, _settings.ShowOld);
         foreach (var c in new[] { _chipMythos, _chipRel, _chipSnap, _chipOld })
         {
             c.CheckedChanged += (_, _) =>
             {
                 // Reflect chips into settings
-                _s.ShowReleases = _chipRel.Checked;
-                _s.ShowSnapshots = _chipSnap.Checked;
-                _s.ShowOld = _chipOld.Checked;
+                _settings.ShowReleases = _chipRel.Checked;
+                _settings.ShowSnapshots = _chipSnap.Checked;
+                _settings.ShowOld = _chipOld.Checked;
                 ApplyFilter();
             };
             chips.Controls.Add(c);
@@ -269,7 +269,7 @@ internal partial class MainForm : Form
         _verify = new MButton("Install / verify files", MButton.Kind.Secondary) { Width = 170 };
         _verify.Click += async (_, _) => await InstallOnlyAsync();
         _openGameDir = new MButton("Open game folder", MButton.Kind.Secondary) { Width = 150 };
-        _openGameDir.Click += (_, _) => { if (Selected is { } v) OpenPath(_launcher.GameDirFor(v.Id, _s)); };
+        _openGameDir.Click += (_, _) => { if (Selected is { } v) OpenPath(_launcher.GameDirFor(v.Id, _settings)); };
         actionRow.Controls.Add(_verify);
         actionRow.Controls.Add(_openGameDir);
 
@@ -337,7 +337,7 @@ internal partial class MainForm : Form
         grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 230));
         grid.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
-        _username = Theme.Input(_s.Username, 220);
+        _username = Theme.Input(_settings.Username, 220);
         _username.PlaceholderText = "Username (3-16 chars)";
         _username.Font = new Font("Segoe UI", 11);
         _username.MaxLength = 16;
@@ -347,7 +347,7 @@ internal partial class MainForm : Form
 
         _server = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, BackColor = Theme.Field, ForeColor = Theme.Text, Font = new Font("Segoe UI", 10.5f) };
         FillServerCombo();
-        _server.SelectedIndexChanged += (_, _) => { _s.QuickJoin = (_server.SelectedItem as ServerEntry)?.Address ?? ""; SaveSettings(); };
+        _server.SelectedIndexChanged += (_, _) => { _settings.QuickJoin = (_server.SelectedItem as ServerEntry)?.Address ?? ""; SaveSettings(); };
 
         // status panel
         var statusPanel = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Panel, Margin = new Padding(0, 0, 16, 0) };
@@ -393,10 +393,10 @@ internal partial class MainForm : Form
     {
         _server.Items.Clear();
         _server.Items.Add(new ServerEntry { Name = "Main menu (don't join)", Address = "" });
-        foreach (var srv in _s.Servers) _server.Items.Add(srv);
+        foreach (var srv in _settings.Servers) _server.Items.Add(srv);
         int idx = 0;
         for (int i = 1; i < _server.Items.Count; i++)
-            if (_server.Items[i] is ServerEntry se && se.Address.Equals(_s.QuickJoin, StringComparison.OrdinalIgnoreCase)) { idx = i; break; }
+            if (_server.Items[i] is ServerEntry se && se.Address.Equals(_settings.QuickJoin, StringComparison.OrdinalIgnoreCase)) { idx = i; break; }
         _server.SelectedIndex = idx;
     }
 
@@ -556,7 +556,7 @@ internal partial class MainForm : Form
 
     private void ApplyFilter()
     {
-        string? keep = Selected?.Id ?? (string.IsNullOrEmpty(_s.LastVersion) ? "" : _s.LastVersion);
+        string? keep = Selected?.Id ?? (string.IsNullOrEmpty(_settings.LastVersion) ? "" : _settings.LastVersion);
         string q = _search.Text.Trim();
         var filtered = _all.Where(v =>
         {
@@ -602,7 +602,7 @@ internal partial class MainForm : Form
         UpdatePlayButton();
         _details.Clear();
         if (v == null) return;
-        _s.LastVersion = v.Id;
+        _settings.LastVersion = v.Id;
 
         if (v.Kind == VersionKind.Mythos)
         {
@@ -715,7 +715,7 @@ internal partial class MainForm : Form
             _username.Focus();
             return false;
         }
-        _s.Username = name;
+        _settings.Username = name;
         SaveSettings();
         return true;
     }
@@ -729,7 +729,7 @@ internal partial class MainForm : Form
         _speed = 0;
         var progress = new Progress<InstallProgress>(OnInstallProgress);
         var ct = _installCts.Token;
-        string? java = string.IsNullOrWhiteSpace(_s.JavaPath) ? null : _s.JavaPath;
+        string? java = string.IsNullOrWhiteSpace(_settings.JavaPath) ? null : _settings.JavaPath;
         ConsoleAppend("[launcher] preparing " + v.Id + " …", Theme.Gold);
         try
         {
@@ -791,10 +791,10 @@ internal partial class MainForm : Form
         try
         {
             string? join = (_server.SelectedItem as ServerEntry) is { Address.Length: > 0 } se ? se.Address : null;
-            _s.QuickJoin = join ?? "";
-            var cmd = _launcher.BuildCommand(inst, _s, join ?? "");
+            _settings.QuickJoin = join ?? "";
+            var cmd = _launcher.BuildCommand(inst, _settings, join ?? "");
             SetStatus("Starting " + (v.Kind == VersionKind.Mythos ? v.Edition!.DisplayName : "Minecraft " + v.Id) + "…",
-                      join != null ? "Joining " + join + " as " + _s.Username : "Playing as " + _s.Username, 1, true, Theme.Gold);
+                      join != null ? "Joining " + join + " as " + _settings.Username : "Playing as " + _settings.Username, 1, true, Theme.Gold);
             StartGame(cmd, v);
         }
         catch (Exception ex)

@@ -182,12 +182,12 @@ JsonObject Runtime(string name, string javaVersion)
         ["version"] = new JsonObject { ["name"] = name, ["released"] = "2026-01-01T00:00:00+00:00" },
     };
 }
-var e21 = Runtime("21.0.7", "21.0.7");
-var e8 = Runtime("8u462", "1.8.0_462");
+var java21 = Runtime("21.0.7", "21.0.7");
+var java8 = Runtime("8u462", "1.8.0_462");
 var all = new JsonObject();
 foreach (var p in new[] { "linux", "linux-arm64", "linux-i386", "mac-os", "mac-os-arm64", "windows-x64", "windows-arm64", "windows-x86" })
     all[p] = p is "linux" or "linux-arm64"
-        ? new JsonObject { ["java-runtime-delta"] = new JsonArray(e21.DeepClone()), ["jre-legacy"] = new JsonArray(e8.DeepClone()) }
+        ? new JsonObject { ["java-runtime-delta"] = new JsonArray(java21.DeepClone()), ["jre-legacy"] = new JsonArray(java8.DeepClone()) }
         : new JsonObject();
 ServeJson(Meta + "/v1/products/java-runtime/2ec0cc96c44e5a76b9c8b7c39df7210883d12871/all.json", all);
 

@@ -150,8 +150,8 @@ public sealed class LauncherTests : IDisposable
         var game = GameProcess.Start(cmd, null);
         game.Output += l => { lock (output) output.Add(l); };
         game.Exited += (code, crashed) => exited.TrySetResult((code, crashed));
-        var (c, cr) = await exited.Task.WaitAsync(TimeSpan.FromSeconds(60));
-        return (output, c, cr, game);
+        var (code, crashed) = await exited.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        return (output, code, crashed, game);
     }
 
     [Fact]
