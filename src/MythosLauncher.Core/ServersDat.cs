@@ -39,7 +39,7 @@ public static class ServersDat
                 (c.Items.FirstOrDefault(i => i.Name == "ip").Item3 as Str)?.Value.Trim().ToLowerInvariant() ?? ""));
 
         var added = false;
-        foreach (var s in list.Where(s => !existing.Contains(s.Address.Trim().ToLowerInvariant())))
+        foreach (var s in list.Where(s => existing.Add(s.Address.Trim().ToLowerInvariant())))
         {
             ls.Items.Add(new Comp(new()
             {

@@ -146,10 +146,11 @@ public sealed class CoreTests
             ServersDat.Merge(file, [new ServerEntry { Name = "Again", Address = " MINE.example " }, new ServerEntry { Name = "Empty", Address = "" }]);
             Assert.Equal(first, File.ReadAllBytes(file)); // nothing new: untouched
 
-            ServersDat.Merge(file, [new ServerEntry { Name = "Hub", Address = "hub.example:25570" }]);
+            ServersDat.Merge(file, [new ServerEntry { Name = "Hub", Address = "hub.example:25570" }, new ServerEntry { Name = "Hub again", Address = "HUB.example:25570 " }]);
             var text = System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(file));
             Assert.True(text.IndexOf("mine.example") < text.IndexOf("hub.example:25570"));
             Assert.DoesNotContain("Again", text);
+            Assert.DoesNotContain("Hub again", text); // the same address twice in one merge is written once
             byte[] tree = [0xED, 0xA0, 0xBC, 0xED, 0xBC, 0xB2]; // U+1F332 as Java's NBT strings hold it: two 3-byte surrogates
             Assert.True(File.ReadAllBytes(file).AsSpan().IndexOf(tree) > 0);
         }
