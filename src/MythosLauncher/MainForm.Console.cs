@@ -92,7 +92,13 @@ internal partial class MainForm
 
     private void FlushLog()
     {
-        if (_pending.IsEmpty || !_log.Visible) return; // Mono drops the colours of text added to a hidden box
+        if (_pending.IsEmpty) return;
+        if (!_log.Visible) // Mono drops the colours of text added to a hidden box: hold the newest lines, no more than the box keeps
+        {
+            for (var chars = _pending.Sum(i => i.text.Length + 1); chars > MaxLogChars && _pending.TryDequeue(out var old);)
+                chars -= old.text.Length + 1;
+            return;
+        }
         _log.SuspendLayout();
         int n = 0;
         while (n++ < 2000 && _pending.TryDequeue(out var item))
